@@ -9,7 +9,6 @@ using System.Resources;
 using System.Reflection;
 using ILVSLib.Datastores;
 using System.Windows.Forms;
-using ILVSLib.Dialogs;
 
 namespace aceHost
 {    
