@@ -74,17 +74,15 @@ namespace aceHost
 
         protected override void AutoUserLogIn(string userCode)
         {
-            // Only the first login in the process inserts a user row; later calls reuse the same
-            // static id.
+            // The first login in the process makes the static id; every login inserts its user row
+            // where this database lacks it (another database, or a row purged since).
             if (m_UserId == Guid.Empty)
-            {
                 m_UserId = Guid.NewGuid();
 
-                this.Datastore.ExecScript(
-                    String.Format("Insert Into alcAMUsers ([UserGID],[UserId],[Name],[Password],[DateCreated]) " +
-                                  "Values ('{0}','{1}','','',GetDate())", 
-                                  m_UserId, BuildUserCode()), null, "", null);                
-            }
+            this.Datastore.ExecScript(
+                "Insert Into alcAMUsers ([UserGID],[UserId],[Name],[Password],[DateCreated]) " +
+                "Select @UserGID,@UserId,'','',GetDate() Where Not Exists (Select * From alcAMUsers Where UserGID = @UserGID)",
+                null, "@UserGID;@UserId", new object[] { m_UserId.ToString(), BuildUserCode() });
             ilLIB.AppFlags.UserGID = m_UserId.ToString();
             UserLogin(ilLIB.AppFlags.UserGID, false);
         }

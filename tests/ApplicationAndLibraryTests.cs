@@ -8,7 +8,7 @@ using Xunit;
 
 public class ApplicationAndLibraryTests
 {
-    // The automatic user's id is kept for the whole process, so the users tests share one database.
+    // The users tests share one database; the automatic user's id is kept for the whole process.
     private static readonly DatastoreSpec Users = Db.New();
 
     [Fact]
@@ -23,6 +23,11 @@ public class ApplicationAndLibraryTests
         Assert.True(ilLIB.AppFlags.DisableUserLogin);
         Assert.Equal(users, Db.Table(Users, "Select * From alcAMUsers").Rows.Count);
         Assert.False(Db.Table(Users, "Select DateCreated From alcAMUsers Where UserGID = @p0", userGID).Rows[0].IsNull(0));
+
+        // Another database in the same process gets the process's user row too.
+        DatastoreSpec other = Db.New();
+        new aceApplicationManagementHostServices(other).Initialize();
+        Assert.Equal(userGID, Db.Table(other, "Select UserGID From alcAMUsers").Rows[0][0].ToString());
     }
 
     [Fact]
