@@ -260,7 +260,7 @@ namespace aceHost
         /// </summary>
         private string aceWPIdsStatement(bool toDelete)
         {
-            string DoesNotParticipateInCost = toDelete ? "" : "and (fb.oid Not In (Select aceWPId From alcPMWPsInterfaceToACE Where aceBudgetId = {0}))";
+            string notLinkedYet = toDelete ? "" : "and (fb.oid Not In (Select aceWPId From alcPMWPsInterfaceToACE Where aceBudgetId = {0}))";
             string cmdTxt = 
                 "SELECT fb.oid ID " +
                 "FROM e_budget e " +
@@ -268,7 +268,7 @@ namespace aceHost
                 "JOIN EP_budgetItem ep on (ep.EBudgetID = e.oid) and (ep.WorkType <> 64) " +
                 "JOIN fb_budgetItem fb on fb.oid = ep.oid " +
                 "LEFT JOIN C_UOM c on c.oid = fb.uomID " +
-                "where (e.oid = {0}) " + DoesNotParticipateInCost +
+                "where (e.oid = {0}) " + notLinkedYet +
                     "union all " +
                 "SELECT fb.oid  ID " +
                 "FROM e_budget e " +
@@ -276,7 +276,7 @@ namespace aceHost
                 "JOIN ED_budgetItem ep on ep.EBudgetID = e.oid " +
                 "JOIN fb_budgetItem fb on fb.oid = ep.oid " +
                 "LEFT JOIN C_UOM c on c.oid = fb.uomID " +
-                "where (e.oid = {0}) " + DoesNotParticipateInCost;
+                "where (e.oid = {0}) " + notLinkedYet;
 
             return String.Format(cmdTxt, aceProjId);
         }
