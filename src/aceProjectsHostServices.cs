@@ -90,7 +90,7 @@ namespace aceHost
         {
             // The quantities are worked out before the base save, while row states still hold
             // their original versions.
-            DataTable dtWPIdQnts = UpdateWPQnts(dt);            
+            UpdateWPQnts(dt);            
             base.SaveMeasurementWPs(operationId, dt, prms, txn);
         }
 
@@ -321,7 +321,7 @@ namespace aceHost
             {
                 // Descriptions that contain 'Binding' are replaced by a label chosen from
                 // WorkType; types not listed keep the description with a '???' prefix.
-                string DscrStr = @"(case when charindex('Binding',fb.Dscr) = 0 then fb.dscr else (
+                return @"(case when charindex('Binding',fb.Dscr) = 0 then fb.dscr else (
                                     (case WorkType " +
                                       "when 0 then 'Αρχική σύμβαση' " +
                                       "when 1 then 'Εργασίες προϋπολογισμού' " +
@@ -330,7 +330,6 @@ namespace aceHost
                                       "when 8 then 'Υλικά σε εγκεκριμένη αποθήκη' " +
                                       "when 16 then 'Απολογιστικές εργασίες' " +
                                       "when 32 then 'Άλλες εργασίες' else '???' + fb.dscr end) ) end)";
-                return DscrStr;
             }
         }
         /// <summary>
