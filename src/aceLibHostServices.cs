@@ -1,7 +1,6 @@
 using ILVSLib;
 using ILVSLib.Datastores;
 using exnServerHost;
-using System.Windows.Forms;
 
 namespace aceHost
 {

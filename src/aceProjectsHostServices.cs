@@ -8,7 +8,6 @@ using HostServices;
 using System.Resources;
 using System.Reflection;
 using ILVSLib.Datastores;
-using System.Windows.Forms;
 
 namespace aceHost
 {    
